@@ -89,7 +89,7 @@ namespace Elreza.ShopPC
             ToolStripButton refresh = new ToolStripButton("화면 새로고침");
             // While loading or away from the main page no event can be delivered, so the button
             // navigates back to the login page instead.
-            refresh.Click += delegate { if (Trusted()) SendEvent("refresh", null); else if (web.CoreWebView2 != null) web.CoreWebView2.Navigate("https://storefront.example/login?app=shop-desktop"); };
+            refresh.Click += delegate { if (Trusted()) SendEvent("refresh", null); else if (web.CoreWebView2 != null) web.CoreWebView2.Navigate(Policy.Home); };
             strip.Items.Add(refresh);
             ToolStripButton settings = new ToolStripButton("프린터·실행 설정");
             settings.Click += delegate { ShowSettings(); };
@@ -279,9 +279,9 @@ namespace Elreza.ShopPC
                 {
                     string uri = e.DownloadOperation.Uri;
                     // Downloads are allowed only from shop blob URLs or the same origin.
-                    if (!uri.StartsWith("blob:https://storefront.example/", System.StringComparison.Ordinal) && !Policy.SameOrigin(uri)) e.Cancel = true;
+                    if (!uri.StartsWith("blob:" + Policy.Origin + "/", System.StringComparison.Ordinal) && !Policy.SameOrigin(uri)) e.Cancel = true;
                 };
-                web.Source = new Uri("https://storefront.example/login?app=shop-desktop");
+                web.Source = new Uri(Policy.Home);
                 tick.Start();
                 await CheckUpdate(false);
             }
