@@ -25,6 +25,7 @@ namespace Elreza.ShopPC.Tests
             TextReader input = Console.In; TextWriter written = Console.Out;
             Console.SetIn(page); Console.SetOut(TextWriter.Synchronized(output));
             Exception failure = null;
+            bool hidden = false;
             Thread ui = new Thread(delegate ()
             {
                 try
@@ -34,7 +35,14 @@ namespace Elreza.ShopPC.Tests
                     using (System.Windows.Forms.Timer wait = new System.Windows.Forms.Timer { Interval = 100 })
                     {
                         DateTime end = DateTime.UtcNow.AddSeconds(30);
-                        wait.Tick += delegate { if (output.ToString().Contains("\"reply\":\"print\"") || DateTime.UtcNow > end) Application.ExitThread(); };
+                        wait.Tick += delegate
+                        {
+                            if (!output.ToString().Contains("\"reply\":\"print\"") && DateTime.UtcNow < end) return;
+                            // Closing the window only hides it in the tray.
+                            window.Close();
+                            hidden = !window.Visible && !window.IsDisposed;
+                            Application.ExitThread();
+                        };
                         wait.Start();
                         Application.Run(window);
                     }
@@ -56,6 +64,7 @@ namespace Elreza.ShopPC.Tests
             Console.SetIn(input); Console.SetOut(written);
             Assert.True(ended);
             Assert.Null(failure);
+            Assert.True(hidden);
             string[] lines = output.ToString().Split('\n').Select(delegate (string line) { return line.Trim(); }).ToArray();
             Assert.Equal("navigated " + Policy.Home, lines[0]);
             Assert.Contains("cancelled https://example.org/", lines);
