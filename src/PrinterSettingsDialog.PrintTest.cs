@@ -9,7 +9,7 @@ namespace Elreza.ShopPC {
         /// </summary>
         async Task PrintTest() {
             var item = Highlighted();
-            if (item == null || testing) return;
+            if (item == null) return;
             testing = true;
             UpdateButtons();
             string result;
