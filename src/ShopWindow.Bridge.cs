@@ -158,7 +158,7 @@ namespace Elreza.ShopPC
                 return;
             }
             finally { checkingUpdate = false; }
-            if (updateReady) UpdateReady(manual);
+            UpdateReady(manual);
         }
 
         private void UpdateReady(bool manual)
