@@ -12,6 +12,11 @@ namespace Elreza.ShopPC
     internal sealed partial class ShopWindow
     {
         private string updateVersion;
+        /// <summary>
+        /// Busy while printing or while any form owned by this window, such as the settings
+        /// dialog, is open.
+        /// </summary>
+        private bool busy { get { return printBusy || OwnedForms.Length > 0; } }
 
         /// <summary>
         /// Only messages of protocol 1 from the main page, with an id of at most 64 and a type of
@@ -37,7 +42,7 @@ namespace Elreza.ShopPC
                 switch (type)
                 {
                     case "state":
-                        Reply(id, true, new { version = Program.Version, printer, paper, autoPrint, busy = printBusy || OwnedForms.Length > 0 });
+                        Reply(id, true, new { version = Program.Version, printer, paper, autoPrint, busy });
                         break;
                     case "print":
                         string order = Policy.Text(message, "order", 100);
@@ -87,7 +92,7 @@ namespace Elreza.ShopPC
             finally
             {
                 printBusy = false;
-                SendEvent("work-state", new { busy = printBusy || OwnedForms.Length > 0 });
+                SendEvent("work-state", new { busy });
                 printLock.Release();
             }
         }

@@ -159,7 +159,7 @@ namespace Elreza.ShopPC
             {
                 // Busy while printing or while any form owned by this window, such as the settings
                 // dialog, is open.
-                SendEvent("tick", new { busy = printBusy || OwnedForms.Length > 0 });
+                SendEvent("tick", new { busy });
                 // Checks at most every six hours; with updateChecked at MinValue the first tick
                 // always passes this test.
                 if (DateTime.UtcNow - updateChecked > TimeSpan.FromHours(6)) await CheckUpdate(false);
@@ -368,7 +368,7 @@ namespace Elreza.ShopPC
                     dialog.ShowDialog(this);
                 SendEvent("settings-changed", new { paper, autoPrint, printer });
             }
-            finally { SendEvent("work-state", new { busy = printBusy || OwnedForms.Length > 0 }); }
+            finally { SendEvent("work-state", new { busy }); }
         }
     }
 }
