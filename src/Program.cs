@@ -52,7 +52,12 @@ namespace Elreza.ShopPC {
                 if (new Version(release.Version) <= new Version(Version) || !Policy.VerifyFile(installer, release)) { File.Delete(manifestFile); return false; }
                 Process.Start(new ProcessStartInfo(installer, "/S /UPDATEPID=" + Process.GetCurrentProcess().Id) { UseShellExecute = false });
                 return true;
-            } catch { return false; }
+            } catch (Exception error) {
+                // A release that cannot be read, verified or started is failed too; the log keeps why.
+                BootDiagnostics.Write("UPDATE", error);
+                try { File.Delete(manifestFile); } catch { }
+                return false;
+            }
         }
         public static void Run(string[] args) {
             BootDiagnostics.Stage = "INSTANCE";
