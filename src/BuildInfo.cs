@@ -1,8 +1,3 @@
-using System;
-using System.Net.Http;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-
 namespace Elreza.ShopPC
 {
     internal static class BuildInfo

@@ -1,7 +1,5 @@
 using System;
 using System.Drawing;
-using System.Windows.Forms;
-using Microsoft.Web.WebView2.WinForms;
 
 namespace Elreza.ShopPC {
     internal sealed class LauncherDrag {
