@@ -15,7 +15,7 @@ namespace Elreza.ShopPC
         static void Main(string[] args)
         {
             // Set first, so every log line and message carries the version.
-            BootDiagnostics.Version = "1.0.15";
+            BootDiagnostics.Version = Program.Version;
             try
             {
                 // UI-thread exceptions propagate out of the message loop to the catch below

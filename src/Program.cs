@@ -13,7 +13,7 @@ using Microsoft.Win32;
 
 namespace Elreza.ShopPC {
     static class Program {
-        public const string Version = "1.0.15";
+        public const string Version = BuildInfo.Version;
         /// <summary>
         /// Per-user local folder for app data and pending updates.
         /// </summary>

@@ -102,7 +102,7 @@ namespace Elreza.ShopPC
             strip.Items.Add(update);
             strip.Items.Add(new ToolStripSeparator());
             strip.Items.Add(status);
-            strip.Items.Add(new ToolStripLabel("v1.0.15"));
+            strip.Items.Add(new ToolStripLabel("v" + Program.Version));
             Controls.Add(web); Controls.Add(strip);
             tray.Icon = Icon; tray.Text = "lanvovio 상점용"; tray.Visible = true;
             tray.DoubleClick += delegate { ShowWindow(); };
@@ -252,7 +252,7 @@ namespace Elreza.ShopPC
                 // Applied before any page loads, so every document runs under these settings.
                 Secure(web.CoreWebView2);
                 web.CoreWebView2.Settings.IsWebMessageEnabled = true;
-                web.CoreWebView2.Settings.UserAgent += " NorviRen/1.0.15";
+                web.CoreWebView2.Settings.UserAgent += " NorviRen/" + Program.Version;
                 // Registered before the first navigation so the bridge exists on every document,
                 // including the login page.
                 await web.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(Program.Resource("DesktopBridge"));
