@@ -113,7 +113,7 @@ namespace Elreza.ShopPC
             object rawSize; long size;
             // Size may arrive as a JSON number or string; it must fall in the range 10000 to
             // MaximumInstaller.
-            if (!release.TryGetValue("size", out rawSize) || !Int64.TryParse(Convert.ToString(rawSize, System.Globalization.CultureInfo.InvariantCulture), out size) || size < 10000 || size > Policy.MaximumInstaller)
+            if (!release.TryGetValue("size", out rawSize) || !Int64.TryParse(Convert.ToString(rawSize, System.Globalization.CultureInfo.InvariantCulture), out size) || size < 10000 || size > MaximumInstaller)
                 throw new InvalidDataException("Update size");
             return new Release { Version = version, Url = url, Sha256 = digest, Size = size };
         }

@@ -132,7 +132,7 @@ namespace Elreza.ShopPC {
                 var name = new TextBox { Left = 168, Top = 22, Width = 328, MaxLength = 250, Text = previous == null ? String.Empty : previous.Name };
                 var connection = Options(64, "Windows 프린터", "시리얼 포트 (ESC/POS)");
                 // Installed Windows printers, sorted by name.
-                var target = Options(106, PrinterSettings.InstalledPrinters.Cast<string>().OrderBy(value => value).Cast<object>().ToArray());
+                var target = Options(106, PrinterSettings.InstalledPrinters.Cast<string>().OrderBy(value => value).ToArray());
                 // An editable box, so a COM port that discovery missed can still be typed in;
                 // input is capped at 7 characters.
                 var port = Options(106); port.DropDownStyle = ComboBoxStyle.DropDown; port.MaxLength = 7; port.Width = 220;
@@ -175,7 +175,7 @@ namespace Elreza.ShopPC {
                     detectedPorts = SerialPrinterPorts.Discover();
                     port.BeginUpdate();
                     port.Items.Clear();
-                    port.Items.AddRange(detectedPorts.Cast<object>().ToArray());
+                    port.Items.AddRange(detectedPorts);
                     port.Text = previousPort;
                     port.EndUpdate();
                     updatePortHint();

@@ -81,7 +81,7 @@ namespace Elreza.ShopPC
                     status.Text = "아이콘 준비 실패 · 아이콘 표시로 재시도";
                 });
             launcherSync = new LauncherSyncQueue(
-                delegate(Action action) { BeginInvoke((Delegate)action); },
+                delegate(Action action) { BeginInvoke(action); },
                 delegate { SyncLauncher(); });
             ToolStripButton orders = new ToolStripButton("주문 화면");
             orders.Click += delegate { ShowWindow(); SendEvent("open-orders", null); };
@@ -279,7 +279,7 @@ namespace Elreza.ShopPC
                 {
                     string uri = e.DownloadOperation.Uri;
                     // Downloads are allowed only from shop blob URLs or the same origin.
-                    if (!uri.StartsWith("blob:" + Policy.Origin + "/", System.StringComparison.Ordinal) && !Policy.SameOrigin(uri)) e.Cancel = true;
+                    if (!uri.StartsWith("blob:" + Policy.Origin + "/", StringComparison.Ordinal) && !Policy.SameOrigin(uri)) e.Cancel = true;
                 };
                 web.Source = new Uri(Policy.Home);
                 tick.Start();
