@@ -174,8 +174,8 @@ namespace Elreza.ShopPC
             if (IsDisposed) return;
             // Screens may have changed while the icon was hidden, so the position is re-clamped
             // and saved before showing.
-            Point loaded = LauncherPlacement.Constrain(Location, Size, WorkingAreas());
-            if (Location != loaded) { Location = loaded; SavePosition(); }
+            Point constrained = LauncherPlacement.Constrain(Location, Size, WorkingAreas());
+            if (Location != constrained) { Location = constrained; SavePosition(); }
             // IsWindowVisible catches a window hidden at the OS level while Visible still reports
             // true.
             bool restore = !Visible || WindowState == FormWindowState.Minimized || Windows && IsHandleCreated && !IsWindowVisible(Handle);

@@ -198,10 +198,10 @@ namespace Elreza.ShopPC {
                     bool serial = connection.SelectedIndex == 1;
                     // A serial profile targets the typed port; a Windows one targets the chosen
                     // printer name, or empty if none is chosen.
-                    string id = serial ? port.Text.Trim() : target.SelectedItem as string ?? String.Empty;
+                    string chosenTarget = serial ? port.Text.Trim() : target.SelectedItem as string ?? String.Empty;
                     // Editing keeps the old Id, so an order printer that is being edited stays
                     // chosen.
-                    var profile = new PrinterProfile(previous == null ? Guid.NewGuid().ToString("N") : previous.Id, name.Text.Trim(), id, paper.SelectedIndex == 1 ? "58" : "80", serial, (int)baud.SelectedItem, enabled.Checked);
+                    var profile = new PrinterProfile(previous == null ? Guid.NewGuid().ToString("N") : previous.Id, name.Text.Trim(), chosenTarget, paper.SelectedIndex == 1 ? "58" : "80", serial, (int)baud.SelectedItem, enabled.Checked);
                     if (!profile.Valid) { hint.Text = profile.Name.Length == 0 ? "프린터 이름을 입력해 주세요." : "연결할 프린터 또는 COM 포트를 선택해 주세요."; return; }
                     // Two profiles clash when they share a connection kind and a target, ignoring
                     // case. COM3 and com3 count as the same port.
